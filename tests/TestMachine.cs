@@ -19,11 +19,11 @@ namespace PCHealthLab.Tests
     {
         public static readonly string Stubs = FindStubs();
         // Mono reads MONO_REGISTRY_PATH once per process, so every test shares this store.
-        public static readonly string Registry = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pchl-registry-" + Process.GetCurrentProcess().Id);
+        public static readonly string RegistryStore = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pchl-registry-" + Process.GetCurrentProcess().Id);
 
         static TestMachine()
         {
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Registry);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", RegistryStore);
             Environment.SetEnvironmentVariable("PATH", System.IO.Path.Combine(Stubs, "bin") + System.IO.Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         }
 

@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using Microsoft.Win32;
+using PCHealthLab.Core;
+using PCHealthLab.Diagnostics;
+using Xunit;
+using static PCHealthLab.Tests.TestMachine;
+
+namespace PCHealthLab.Tests
+{
+    public class SecurityTests
+    {
+        private const string RunKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
+
+        [Fact]
+        public void ReportsAntivirusFirewallAndGuestAccountFromWmi()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Write("wmi/root/Microsoft/Windows/Defender.mof", "instance of MSFT_MpComputerStatus { AntivirusEnabled = true; RealTimeProtectionEnabled = false; AntivirusSignatureAge = 40; };");
+                machine.Write("wmi/root/SecurityCenter2.mof",
+                    "instance of AntiVirusProduct { displayName = \"Windows Defender\"; productState = 393472; };\n" +
+                    "instance of AntiVirusProduct { displayName = \"Acme AV\"; productState = 266240; };\n");
+                machine.Write("wmi/root/StandardCimv2.mof",
+                    "instance of MSFT_NetFirewallProfile { Name = \"Domain\"; Enabled = true; };\n" +
+                    "instance of MSFT_NetFirewallProfile { Name = \"Public\"; Enabled = false; };\n");
+                machine.Write("wmi/root/CIMV2.mof",
+                    "instance of Win32_UserAccount { Name = \"Guest\"; LocalAccount = false; Disabled = true; };\n" +
+                    "instance of Win32_UserAccount { Name = \"Administrator\"; LocalAccount = true; Disabled = true; };\n" +
+                    "instance of Win32_UserAccount { Name = \"guest\"; LocalAccount = true; Disabled = false; };\n");
+
+                var report = Run(new SecurityAutoStartDiagnosticModule(), TestDepth.Quick);
+
+                var antivirus = Find(report, "security.antivirus");
+                Assert.Equal("Real-time protection is provided by Acme AV (Windows Defender is off)", antivirus.Title);
+                Assert.Equal(FindingSeverity.Ok, antivirus.Severity);
+                // Defender's stale definitions do not matter once another engine has taken over.
+                Assert.DoesNotContain(report.Findings, f => f.Id == "security.antivirus-signatures");
+                var firewall = Find(report, "security.firewall");
+                Assert.Equal("Windows Firewall is off for: Public", firewall.Title);
+                Assert.Equal(FindingSeverity.Critical, firewall.Severity);
+                var guest = Find(report, "security.guest-account");
+                Assert.Equal("The built-in Guest account is enabled", guest.Title);
+            }
+        }
+
+        [Fact]
+        public void ProductStateDecidesWhetherAThirdPartyProductIsActive()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Write("wmi/root/SecurityCenter2.mof", "instance of AntiVirusProduct { displayName = \"Acme AV\"; productState = 397568; };");
+                Assert.Equal("Real-time protection is provided by Acme AV", Find(Run(new SecurityAutoStartDiagnosticModule(), TestDepth.Quick), "security.antivirus").Title);
+
+                machine.Write("wmi/root/SecurityCenter2.mof", "instance of AntiVirusProduct { displayName = \"Acme AV\"; productState = 393472; };");
+                var inactive = Find(Run(new SecurityAutoStartDiagnosticModule(), TestDepth.Quick), "security.antivirus");
+                Assert.Equal("Antivirus registered but not reporting as active: Acme AV", inactive.Title);
+                Assert.Equal(FindingSeverity.Warning, inactive.Severity);
+            }
+        }
+
+        [Fact]
+        public void LongDepthFlagsUnsignedAutostartTargets()
+        {
+            using (var machine = new TestMachine())
+            using (var run = Registry.LocalMachine.CreateSubKey(RunKey))
+            {
+                string unsigned = machine.Path("unsigned.exe"), signed = machine.Path("signed.exe");
+                string program = typeof(MainForm).Assembly.Location;
+                File.Copy(program, unsigned);
+                File.Copy(program, signed);
+                new Signing(machine).Sign(signed, "Example Vendor");
+                run.SetValue("Unsigned", "\"" + unsigned + "\" /start");
+                run.SetValue("Signed", "\"" + signed + "\"");
+                try
+                {
+                    var finding = Find(Run(new SecurityAutoStartDiagnosticModule(), TestDepth.Long), "security.autostart-unsigned");
+                    Assert.Equal("1 autostart entry is not digitally signed", finding.Title);
+                    Assert.Contains("Unsigned -> " + unsigned, finding.Detail);
+                    Assert.DoesNotContain("signed.exe", finding.Detail.Replace("unsigned.exe", ""));
+                }
+                finally
+                {
+                    Registry.LocalMachine.DeleteSubKeyTree(RunKey);
+                }
+            }
+        }
+    }
+}
