@@ -39,6 +39,21 @@ namespace PCHealthLab.Tests
         }
 
         [Fact]
+        public void FlagsAPagingFileOnASpinningDisk()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Write("wmi/root/CIMV2.mof", "instance of Win32_PageFileUsage { Name = \"D:\\\\pagefile.sys\"; AllocatedBaseSize = 2048; };\n");
+                machine.Write("volumes.csv", "DriveLetter,DiskNumber\nC,0\nD,1\n");
+                machine.Write("disks.csv", "DeviceId,MediaType\n0,SSD\n1,HDD\n");
+
+                var report = Run(new RamMemoryDiagnosticModule(), TestDepth.Quick);
+
+                Assert.Equal(@"Paging file D:\pagefile.sys sits on a spinning disk", Find(report, @"ram.pagefile-media.D:\pagefile.sys").Title);
+            }
+        }
+
+        [Fact]
         public void ReportsUsageCommitAndReservedMemoryFromTheMemoryStatus()
         {
             using (var machine = new TestMachine())

@@ -60,6 +60,29 @@ namespace PCHealthLab.Tests
         }
 
         [Fact]
+        public void ReportsOrphanedLogonTasksAndUnprotectedBitLockerVolumes()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Write("scheduled-tasks.csv", "TaskPath,TaskName,State,Execute,Trigger\n" +
+                    "\\,Updater,Ready," + machine.Path("gone/updater.exe") + ",MSFT_TaskLogonTrigger\n" +
+                    "\\,Nightly,Ready," + machine.Path("gone/nightly.exe") + ",MSFT_TaskDailyTrigger\n");
+                machine.Write("bitlocker.csv", "MountPoint,ProtectionStatus,VolumeType\nC:,Off,OperatingSystem\nD:,On,Data\n");
+
+                var report = Run(new SecurityAutoStartDiagnosticModule(), TestDepth.Quick);
+
+                Assert.Equal("1 Scheduled task", Find(report, "security.autostart-count").Detail);
+                var orphaned = Find(report, "security.autostart-orphaned");
+                Assert.StartsWith("1 autostart entry points at a missing file", orphaned.Title);
+                Assert.Contains(@"\Updater (Scheduled task)", orphaned.Detail);
+                var system = Find(report, "security.bitlocker.C:");
+                Assert.Equal("BitLocker on C:: Off", system.Title);
+                Assert.Equal(FindingSeverity.Warning, system.Severity);
+                Assert.Equal(FindingSeverity.Ok, Find(report, "security.bitlocker.D:").Severity);
+            }
+        }
+
+        [Fact]
         public void LongDepthFlagsUnsignedAutostartTargets()
         {
             using (var machine = new TestMachine())

@@ -46,5 +46,38 @@ namespace PCHealthLab.Tests
                 Assert.Equal(new[] { "logs.cleanup" }, capacity.RelatedFixActionIds);
             }
         }
+
+        [Fact]
+        public void LongDepthChecksTheComponentStoreAndSystemFiles()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Write("eventlog/System.xml", "<Events MaximumSizeInBytes='100000'/>");
+                machine.Write("system32/kernel.dll", "kernel");
+                machine.Write("system32/shell.dll", "shell");
+                machine.Write("system-files.sha256", Sha256("kernel") + "  kernel.dll\n" + Sha256("shell") + "  shell.dll\n");
+
+                var clean = Run(new SystemIntegrityDiagnosticModule(), TestDepth.Long);
+                Assert.Equal(FindingSeverity.Ok, Find(clean, "integrity.component-store").Severity);
+                Assert.Equal("sfc /verifyonly: no integrity violations", Find(clean, "integrity.sfc-verify").Title);
+
+                machine.Write("component-store-corrupt", "");
+                machine.Write("system32/shell.dll", "changed");
+                var corrupt = Run(new SystemIntegrityDiagnosticModule(), TestDepth.Long);
+                var store = Find(corrupt, "integrity.component-store");
+                Assert.Equal("Windows component store is repairable", store.Title);
+                Assert.Equal(new[] { "os.sfc-dism-repair" }, store.RelatedFixActionIds);
+                var files = Find(corrupt, "integrity.sfc-verify");
+                Assert.Equal("sfc /verifyonly found corrupt system files", files.Title);
+                Assert.Equal(FindingSeverity.Critical, files.Severity);
+                Assert.Equal(new[] { "os.sfc-dism-repair" }, files.RelatedFixActionIds);
+            }
+        }
+
+        private static string Sha256(string text)
+        {
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+                return BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text))).Replace("-", "").ToLowerInvariant();
+        }
     }
 }

@@ -1,0 +1,36 @@
+using System;
+using System.IO;
+using System.Threading;
+using PCHealthLab.Core;
+using PCHealthLab.Fixes;
+using Xunit;
+
+namespace PCHealthLab.Tests
+{
+    public class SsdTrimFixTests
+    {
+        private static FixResult Trim() =>
+            new SsdTrimFixAction().ExecuteAsync(new Progress<FixProgressEvent>(), CancellationToken.None).GetAwaiter().GetResult();
+
+        [Fact]
+        public void TrimsOnlyTheSsdVolumes()
+        {
+            using (var machine = new TestMachine())
+            {
+                machine.Write("volumes.csv", "DriveLetter,DiskNumber\nC,0\nD,1\n");
+                machine.Write("disks.csv", "DeviceId,MediaType\n0,SSD\n1,HDD\n");
+
+                var result = Trim();
+                Assert.True(result.Success, string.Join("\n", result.Log));
+                Assert.Equal("TRIM finished on 1 SSD volume(s).", result.Summary);
+                Assert.Contains("SKIP D: media type HDD", result.Log);
+                Assert.Equal(new[] { "C" }, File.ReadAllLines(machine.Path("trimmed.txt")));
+
+                File.Delete(machine.Path("trimmed.txt"));
+                machine.Write("disks.csv", "DeviceId,MediaType\n0,HDD\n1,HDD\n");
+                Assert.Equal("No SSD volumes found - nothing to trim.", Trim().Summary);
+                Assert.False(File.Exists(machine.Path("trimmed.txt")));
+            }
+        }
+    }
+}
