@@ -22,6 +22,9 @@ namespace PCHealthLab.Diagnostics
         public const string HomePage = "https://pawnio.eu/";
         public const string SourceRepository = "https://github.com/namazso/PawnIO";
 
+        // PAWNIO_DOWNLOAD_URL, when set, points the download somewhere else than DownloadUrl.
+        private static string SourceUrl => Environment.GetEnvironmentVariable("PAWNIO_DOWNLOAD_URL") ?? DownloadUrl;
+
         private const string ExpectedSigner = "namazso";
         private const int ErrorSuccessRebootRequired = 3010;
 
@@ -49,7 +52,7 @@ namespace PCHealthLab.Diagnostics
             string installerPath = Path.Combine(Path.GetTempPath(), "PawnIO_setup_" + Guid.NewGuid().ToString("N") + ".exe");
             try
             {
-                progress.Report("Downloading PawnIO installer from " + DownloadUrl + "...");
+                progress.Report("Downloading PawnIO installer from " + SourceUrl + "...");
                 using (HttpClient http = new HttpClient())
                 {
                     // The two-minute timeout covers the whole request, not just the connection.
@@ -59,7 +62,7 @@ namespace PCHealthLab.Diagnostics
                     http.DefaultRequestHeaders.UserAgent.ParseAdd("PCHealthLab/" + MainForm.VersionText.TrimStart('v', '.'));
                     // ResponseHeadersRead lets the body stream straight to disk instead of being
                     // buffered in memory first.
-                    using (HttpResponseMessage response = await http.GetAsync(DownloadUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false))
+                    using (HttpResponseMessage response = await http.GetAsync(SourceUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false))
                     {
                         response.EnsureSuccessStatusCode();
                         using (FileStream output = File.Create(installerPath))
