@@ -13,7 +13,7 @@ namespace PCHealthLab.Tests
 {
     /// <summary>
     /// A stand-in machine of the test's own in a temp folder, made current the way the README start
-    /// does it: STANDIN_MACHINE names it, the working directory is stubs/ and stubs/bin is on PATH.
+    /// does it: STANDIN_MACHINE names it, the working directory is stubs/ and stubs/System32 is on PATH.
     /// </summary>
     internal sealed class TestMachine : IDisposable
     {
@@ -24,7 +24,7 @@ namespace PCHealthLab.Tests
         static TestMachine()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", RegistryStore);
-            Environment.SetEnvironmentVariable("PATH", System.IO.Path.Combine(Stubs, "bin") + System.IO.Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("PATH", System.IO.Path.Combine(Stubs, "System32") + System.IO.Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         }
 
         public readonly string Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "pchl-machine-" + Guid.NewGuid().ToString("N"));
