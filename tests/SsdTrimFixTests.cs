@@ -32,5 +32,21 @@ namespace PCHealthLab.Tests
                 Assert.False(File.Exists(machine.Path("trimmed.txt")));
             }
         }
+
+        [Fact]
+        public void CancelKillsTheRunningScript()
+        {
+            using (var machine = new TestMachine())
+            using (var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(100)))
+            {
+                machine.Write("volumes.csv", "DriveLetter,DiskNumber\nC,0\n");
+                machine.Write("disks.csv", "DeviceId,MediaType\n0,SSD\n");
+
+                var run = new SsdTrimFixAction().ExecuteAsync(new Progress<FixProgressEvent>(), cancel.Token);
+                Assert.ThrowsAny<OperationCanceledException>(() => run.GetAwaiter().GetResult());
+                Thread.Sleep(3000);
+                Assert.False(File.Exists(machine.Path("trimmed.txt")));
+            }
+        }
     }
 }
