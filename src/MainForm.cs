@@ -154,8 +154,8 @@ namespace PCHealthLab
         {
             _running = new CancellationTokenSource();
             SetBusy(true);
-            var progress = new Progress<string>(line => _output.AppendText(line + Environment.NewLine));
-            ((IProgress<string>)progress).Report("== " + title + " ==");
+            IProgress<string> progress = new Progress<string>(line => _output.AppendText(line + Environment.NewLine));
+            progress.Report("== " + title + " ==");
             try
             {
                 var token = _running.Token;
@@ -163,11 +163,11 @@ namespace PCHealthLab
             }
             catch (OperationCanceledException)
             {
-                ((IProgress<string>)progress).Report("Cancelled.");
+                progress.Report("Cancelled.");
             }
             catch (Exception ex)
             {
-                ((IProgress<string>)progress).Report(title + " failed: " + ex.Message);
+                progress.Report(title + " failed: " + ex.Message);
             }
             finally
             {

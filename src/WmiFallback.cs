@@ -30,9 +30,9 @@ namespace PCHealthLab.Diagnostics
                         Index = batteries.Count,
                         Name = staticData?["DeviceName"] as string,
                         Source = @"WMI (root\WMI)",
-                        DesignedCapacity = staticData == null ? null : U32(staticData, "DesignedCapacity"),
-                        FullChargedCapacity = Match(full, instance) is ManagementBaseObject f ? U32(f, "FullChargedCapacity") : null,
-                        CycleCount = Match(cycles, instance) is ManagementBaseObject c ? U32(c, "CycleCount") : null,
+                        DesignedCapacity = U32(staticData, "DesignedCapacity"),
+                        FullChargedCapacity = U32(Match(full, instance), "FullChargedCapacity"),
+                        CycleCount = U32(Match(cycles, instance), "CycleCount"),
                         RemainingCapacity = U32(status, "RemainingCapacity"),
                         PowerOnline = status["PowerOnline"] as bool? == true,
                         Charging = status["Charging"] as bool? == true,
@@ -58,6 +58,7 @@ namespace PCHealthLab.Diagnostics
         private static ManagementBaseObject Match(List<ManagementBaseObject> objects, string instance) =>
             objects.FirstOrDefault(o => string.Equals(o["InstanceName"] as string, instance, StringComparison.OrdinalIgnoreCase));
 
-        private static uint? U32(ManagementBaseObject o, string name) { object v = o[name]; return v == null ? (uint?)null : Convert.ToUInt32(v); }
+        // A battery missing from that class (o is null) reads as null too.
+        private static uint? U32(ManagementBaseObject o, string name) { object v = o?[name]; return v == null ? (uint?)null : Convert.ToUInt32(v); }
     }
 }

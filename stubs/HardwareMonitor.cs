@@ -42,8 +42,9 @@ namespace LibreHardwareMonitor.Hardware
             if (IsGpuEnabled)
                 foreach (var monitor in Monitors())
                 {
-                    var type = GpuType(File.ReadAllText(Path.Combine(monitor, "name")).Trim());
-                    if (type != null) Hardware.Add(new Gpu(monitor, type.Value));
+                    string driver = Driver(monitor);
+                    var type = GpuType(driver);
+                    if (type != null) Hardware.Add(new Gpu(monitor, driver, type.Value));
                 }
         }
 
@@ -54,6 +55,9 @@ namespace LibreHardwareMonitor.Hardware
             string root = Machine.Hardware("sys/class/hwmon");
             return Directory.Exists(root) ? Directory.GetDirectories(root).OrderBy(d => d) : Enumerable.Empty<string>();
         }
+
+        // The hwmon folder's name file: the driver that publishes its sensors.
+        internal static string Driver(string monitor) => File.ReadAllText(Path.Combine(monitor, "name")).Trim();
 
         internal static HardwareType? GpuType(string driver)
         {
@@ -131,7 +135,7 @@ namespace LibreHardwareMonitor.Hardware
             _lastTimes = times;
             if (_load != null) sensors.Add(new Sensor("CPU Total", SensorType.Load, _load));
 
-            foreach (var monitor in Computer.Monitors().Where(m => CpuDrivers.Contains(File.ReadAllText(Path.Combine(m, "name")).Trim())))
+            foreach (var monitor in Computer.Monitors().Where(m => CpuDrivers.Contains(Computer.Driver(m))))
                 sensors.AddRange(Computer.Temperatures(monitor));
             Sensors = sensors.ToArray();
         }
@@ -145,11 +149,11 @@ namespace LibreHardwareMonitor.Hardware
     {
         private readonly string _monitor;
 
-        public Gpu(string monitor, HardwareType type)
+        public Gpu(string monitor, string driver, HardwareType type)
         {
             _monitor = monitor;
             HardwareType = type;
-            Name = File.ReadAllText(Path.Combine(monitor, "name")).Trim();
+            Name = driver;
         }
 
         public override void Update() => Sensors = Computer.Temperatures(_monitor).ToArray<ISensor>();
