@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using PCHealthLab.Core;
 using PCHealthLab.Fixes;
 using Xunit;
@@ -37,14 +39,21 @@ namespace PCHealthLab.Tests
         public void CancelKillsTheRunningScript()
         {
             using (var machine = new TestMachine())
-            using (var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(100)))
+            using (var cancel = new CancellationTokenSource())
             {
                 machine.Write("volumes.csv", "DriveLetter,DiskNumber\nC,0\n");
-                machine.Write("disks.csv", "DeviceId,MediaType\n0,SSD\n");
+                // disks.csv is a FIFO, so the script waits on it and Cancel comes while it runs.
+                Process.Start("mkfifo", machine.Path("disks.csv")).WaitForExit();
 
                 var run = new SsdTrimFixAction().ExecuteAsync(new Progress<FixProgressEvent>(), cancel.Token);
+                var disks = Task.Run(() => new StreamWriter(machine.Path("disks.csv")));
+                Assert.True(disks.Wait(TimeSpan.FromSeconds(30)), "the script never read disks.csv");
+                cancel.Cancel();
+                // A script that survived the kill reads an SSD here and trims it.
+                try { using (disks.Result) disks.Result.Write("DeviceId,MediaType\n0,SSD\n"); } catch (IOException) { }
+
                 Assert.ThrowsAny<OperationCanceledException>(() => run.GetAwaiter().GetResult());
-                Thread.Sleep(3000);
+                Thread.Sleep(1000);
                 Assert.False(File.Exists(machine.Path("trimmed.txt")));
             }
         }
