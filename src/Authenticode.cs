@@ -117,7 +117,9 @@ namespace PCHealthLab.Diagnostics
             {
                 Marshal.FreeHGlobal(dataPtr);
                 // fileInfoPtr is freed last, after dataPtr, which points to it. StructureToPtr put
-                // the path string in unmanaged memory, and FreeHGlobal alone does not release it.
+                // the path string in unmanaged memory, which DestroyStructure releases before
+                // FreeHGlobal frees the block.
+                Marshal.DestroyStructure<WINTRUST_FILE_INFO>(fileInfoPtr);
                 Marshal.FreeHGlobal(fileInfoPtr);
             }
         }

@@ -149,9 +149,9 @@ namespace PCHealthLab.Diagnostics
             using (X509Certificate2 signerCertificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(path)))
             {
                 string signer = signerCertificate.Subject;
-                // This is a case-insensitive substring test on the whole subject string, so any
-                // subject that contains the expected name anywhere passes.
-                if (signer.IndexOf(ExpectedSigner, StringComparison.OrdinalIgnoreCase) < 0)
+                // The subject's common name must be the expected name itself (case-insensitive); a
+                // subject that merely contains it elsewhere does not pass.
+                if (!string.Equals(signerCertificate.GetNameInfo(X509NameType.SimpleName, false), ExpectedSigner, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidOperationException("the installer is signed by \"" + signer + "\", not by namazso");
                 }
@@ -228,6 +228,8 @@ namespace PCHealthLab.Diagnostics
             finally
             {
                 Marshal.FreeHGlobal(trustDataPtr);
+                // DestroyStructure frees the path string that StructureToPtr copied out.
+                Marshal.DestroyStructure<WINTRUST_FILE_INFO>(fileInformationPtr);
                 Marshal.FreeHGlobal(fileInformationPtr);
             }
         }

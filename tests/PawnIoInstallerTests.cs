@@ -87,10 +87,16 @@ namespace PCHealthLab.Tests
                 Assert.Null(HardwareSensors.PawnIoVersion);
                 Assert.Equal(before, Downloads());
 
-                new Signing(machine).Sign(installer, "Someone Else");
+                var signing = new Signing(machine);
+                signing.Sign(installer, "Someone Else");
                 var foreign = InstallServing(installer);
                 Assert.False(foreign.Success);
                 Assert.Equal("PawnIO install failed: the installer is signed by \"CN=Someone Else\", not by namazso", foreign.Message);
+                Assert.Null(HardwareSensors.PawnIoVersion);
+
+                // A subject that merely contains the name is still a foreign signer.
+                signing.Sign(installer, "Not namazso");
+                Assert.Equal("PawnIO install failed: the installer is signed by \"CN=Not namazso\", not by namazso", InstallServing(installer).Message);
                 Assert.Null(HardwareSensors.PawnIoVersion);
             }
         }
