@@ -84,8 +84,9 @@ namespace PCHealthLab.Diagnostics
 
         /// <summary>
         /// Pulls the executable path out of a raw Run-key / task command line: either a quoted
-        /// path ("C:\Program Files\X\x.exe" /arg) or an unquoted one split on the first space.
-        /// Returns null only when the command line is empty.
+        /// path ("C:\Program Files\X\x.exe" /arg) or an unquoted one cut, as Windows reads it, at
+        /// the first space where the path of an existing file ends. Returns null only when the
+        /// command line is empty.
         /// </summary>
         public static string? ExtractExecutable(string commandLine)
         {
@@ -103,9 +104,14 @@ namespace PCHealthLab.Diagnostics
             }
 
             int space = trimmed.IndexOf(' ');
-            // An unquoted path that contains spaces is cut at the first space. "C:\Program
-            // Files\x.exe" becomes "C:\Program", which IsOrphaned will then flag.
-            return space > 0 ? trimmed.Substring(0, space) : trimmed;
+            // An unquoted path that contains spaces is tried at each space in turn, and the first
+            // part that names an existing file wins: "C:\Program Files\x.exe /a" gives
+            // "C:\Program Files\x.exe". When none does and the whole line is no file either, it is
+            // cut at the first space, which IsOrphaned will then flag.
+            for (int end = space; end > 0; end = trimmed.IndexOf(' ', end + 1))
+                if (File.Exists(trimmed.Substring(0, end)))
+                    return trimmed.Substring(0, end);
+            return space > 0 && !File.Exists(trimmed) ? trimmed.Substring(0, space) : trimmed;
         }
 
         /// <summary>Files directly under a Startup folder (per-user and all-users). ".lnk" entries
@@ -197,16 +203,16 @@ namespace PCHealthLab.Diagnostics
                     {
                         string taskPath = parts[1];
                         string action = parts[2];
-                        // The script has already removed Disabled tasks, so here "not Ready"
-                        // usually means Running or Queued, and those are still marked as disabled.
-                        bool ready = parts[3] == "Ready";
+                        // The script has already removed Disabled tasks, so a Running or Queued
+                        // task counts as enabled like a Ready one.
+                        bool ready = parts[3] != "Disabled";
                         tasks.Add(new Entry
                         {
                             Kind = EntryKind.ScheduledTask,
                             Source = "Scheduled task",
                             Name = taskPath,
                             RawCommand = action,
-                            ResolvedPath = string.IsNullOrWhiteSpace(action) ? null : ExtractExecutable(action),
+                            ResolvedPath = string.IsNullOrWhiteSpace(action) ? null : ExtractExecutable(Environment.ExpandEnvironmentVariables(action)),
                             Enabled = ready,
                             TaskFullPath = taskPath,
                         });

@@ -132,7 +132,7 @@ namespace PCHealthLab.Diagnostics
 
         /// <summary>
         /// Reads the Security Center productState flags: the second byte of the six hex digits tells whether the
-        /// product is on.
+        /// product is on, the third whether its definitions are up to date.
         /// </summary>
         static bool IsAntivirusProductActive(ManagementBaseObject o)
         {
@@ -147,9 +147,10 @@ namespace PCHealthLab.Diagnostics
             else { try { ps = Convert.ToUInt32(raw); } catch { return false; } }
             // Keeps only the low 24 bits as six hex digits and takes the middle pair. For example,
             // 0x061100 gives "061100", whose middle pair "11" counts as active, while 0x060100
-            // gives "01" and counts as inactive.
+            // gives "01" and counts as inactive. The last pair must be "00" (definitions up to
+            // date): 0x061110 is on but out of date and counts as inactive.
             string reserved = (ps & 0x00FFFFFFu).ToString("X6").Substring(2, 2);
-            return reserved == "10" || reserved == "11";
+            return (reserved == "10" || reserved == "11") && (ps & 0xFFu) == 0;
         }
 
         /// <summary>Reports every firewall profile that is disabled; a disabled Public profile is critical.</summary>

@@ -56,6 +56,10 @@ namespace PCHealthLab.Tests
                 var inactive = Find(Run(new SecurityAutoStartDiagnosticModule(), TestDepth.Quick), "security.antivirus");
                 Assert.Equal("Antivirus registered but not reporting as active: Acme AV", inactive.Title);
                 Assert.Equal(FindingSeverity.Warning, inactive.Severity);
+
+                // On (middle pair 10) but with out-of-date definitions (last pair 10) is not active.
+                machine.Write("wmi/root/SecurityCenter2.mof", "instance of AntiVirusProduct { displayName = \"Acme AV\"; productState = 397328; };");
+                Assert.Equal("Antivirus registered but not reporting as active: Acme AV", Find(Run(new SecurityAutoStartDiagnosticModule(), TestDepth.Quick), "security.antivirus").Title);
             }
         }
 
@@ -63,22 +67,35 @@ namespace PCHealthLab.Tests
         public void ReportsOrphanedLogonTasksAndUnprotectedBitLockerVolumes()
         {
             using (var machine = new TestMachine())
+            using (var run = Registry.LocalMachine.CreateSubKey(RunKey))
             {
+                // Installed targets named by an unquoted path with spaces, or through a variable, are not orphans.
+                machine.Write("Program Files/Vendor App/app.exe", "");
+                run.SetValue("VendorApp", machine.Path("Program Files/Vendor App/app.exe") + " /minimized");
+                Environment.SetEnvironmentVariable("ProgramFiles", machine.Path("Program Files"));
                 machine.Write("scheduled-tasks.csv", "TaskPath,TaskName,State,Execute,Trigger\n" +
                     "\\,Updater,Ready," + machine.Path("gone/updater.exe") + ",MSFT_TaskLogonTrigger\n" +
+                    "\\,Agent,Running,%ProgramFiles%/Vendor App/app.exe,MSFT_TaskLogonTrigger\n" +
                     "\\,Nightly,Ready," + machine.Path("gone/nightly.exe") + ",MSFT_TaskDailyTrigger\n");
                 machine.Write("bitlocker.csv", "MountPoint,ProtectionStatus,VolumeType\nC:,Off,OperatingSystem\nD:,On,Data\n");
+                try
+                {
+                    var report = Run(new SecurityAutoStartDiagnosticModule(), TestDepth.Quick);
 
-                var report = Run(new SecurityAutoStartDiagnosticModule(), TestDepth.Quick);
-
-                Assert.Equal("1 Scheduled task", Find(report, "security.autostart-count").Detail);
-                var orphaned = Find(report, "security.autostart-orphaned");
-                Assert.StartsWith("1 autostart entry points at a missing file", orphaned.Title);
-                Assert.Contains(@"\Updater (Scheduled task)", orphaned.Detail);
-                var system = Find(report, "security.bitlocker.C:");
-                Assert.Equal("BitLocker on C:: Off", system.Title);
-                Assert.Equal(FindingSeverity.Warning, system.Severity);
-                Assert.Equal(FindingSeverity.Ok, Find(report, "security.bitlocker.D:").Severity);
+                    Assert.Equal("1 HKLM Run, 2 Scheduled task", Find(report, "security.autostart-count").Detail);
+                    var orphaned = Find(report, "security.autostart-orphaned");
+                    Assert.StartsWith("1 autostart entry points at a missing file", orphaned.Title);
+                    Assert.Contains(@"\Updater (Scheduled task)", orphaned.Detail);
+                    var system = Find(report, "security.bitlocker.C:");
+                    Assert.Equal("BitLocker on C:: Off", system.Title);
+                    Assert.Equal(FindingSeverity.Warning, system.Severity);
+                    Assert.Equal(FindingSeverity.Ok, Find(report, "security.bitlocker.D:").Severity);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("ProgramFiles", null);
+                    Registry.LocalMachine.DeleteSubKeyTree(RunKey);
+                }
             }
         }
 
