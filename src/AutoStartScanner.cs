@@ -205,7 +205,7 @@ namespace PCHealthLab.Diagnostics
                         string action = parts[2];
                         // The script has already removed Disabled tasks, so a Running or Queued
                         // task counts as enabled like a Ready one.
-                        bool ready = parts[3] != "Disabled";
+                        bool enabled = parts[3] != "Disabled";
                         tasks.Add(new Entry
                         {
                             Kind = EntryKind.ScheduledTask,
@@ -213,7 +213,7 @@ namespace PCHealthLab.Diagnostics
                             Name = taskPath,
                             RawCommand = action,
                             ResolvedPath = string.IsNullOrWhiteSpace(action) ? null : ExtractExecutable(Environment.ExpandEnvironmentVariables(action)),
-                            Enabled = ready,
+                            Enabled = enabled,
                             TaskFullPath = taskPath,
                         });
                     }

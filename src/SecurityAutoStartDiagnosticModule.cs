@@ -79,10 +79,10 @@ namespace PCHealthLab.Diagnostics
             // empty, so that entry is kept and later shown as "?".
             var securityCenterAv = QueryAll(@"root\SecurityCenter2", "SELECT displayName, productState FROM AntiVirusProduct")
                 .Where(p => (Str(p, "displayName") ?? "").IndexOf("Defender", StringComparison.OrdinalIgnoreCase) < 0)
-                .Select(p => (Raw: Str(p, "displayName") ?? "?", OnAndCurrent: IsAntivirusProductActive(p)))
+                .Select(p => (Name: Str(p, "displayName") ?? "?", OnAndCurrent: IsAntivirusProductActive(p)))
                 .ToList();
             // Security Center can report the same product more than once, so the active names are deduplicated.
-            var activeAvs = securityCenterAv.Where(p => p.OnAndCurrent).Select(p => p.Raw).Distinct().ToList();
+            var activeAvs = securityCenterAv.Where(p => p.OnAndCurrent).Select(p => p.Name).Distinct().ToList();
 
             // No MSFT_MpComputerStatus row means Defender's status could not be read. The verdict
             // then rests entirely on Security Center, and the signature check is skipped.
@@ -92,7 +92,7 @@ namespace PCHealthLab.Diagnostics
                     ? new Finding { Id = "security.antivirus", Title = "Real-time protection is provided by " + string.Join(", ", activeAvs), Detail = "Windows Defender's own status could not be read (a third-party product has taken over that role), but Security Center reports " + string.Join(", ", activeAvs) + " as active and up to date.", Severity = FindingSeverity.Ok }
                     : securityCenterAv.Count == 0
                         ? new Finding { Id = "security.antivirus", Title = "Could not determine antivirus status", Detail = "Neither Windows Defender's status nor the Security Center product list answered.", Severity = FindingSeverity.Info }
-                        : new Finding { Id = "security.antivirus", Title = "Antivirus registered but not reporting as active: " + string.Join(", ", securityCenterAv.Select(p => p.Raw)), Severity = FindingSeverity.Warning, Detail = "Security Center knows about this product but its own state flag says it is off or out of date." };
+                        : new Finding { Id = "security.antivirus", Title = "Antivirus registered but not reporting as active: " + string.Join(", ", securityCenterAv.Select(p => p.Name)), Severity = FindingSeverity.Warning, Detail = "Security Center knows about this product but its own state flag says it is off or out of date." };
                 yield break;
             }
             var status = defender[0];
@@ -109,7 +109,7 @@ namespace PCHealthLab.Diagnostics
             }
             else if (realTimeOff)
             {
-                yield return new Finding { Id = "security.antivirus", Title = "Real-time antivirus protection is off", Detail = "Windows Defender reports antivirus or real-time protection disabled, and Security Center does not report any other active antivirus" + (securityCenterAv.Count > 0 ? " (" + string.Join(", ", securityCenterAv.Select(p => p.Raw)) + " is registered but not reporting as active)" : "") + " - the machine has no active protection at all.", Severity = FindingSeverity.Critical };
+                yield return new Finding { Id = "security.antivirus", Title = "Real-time antivirus protection is off", Detail = "Windows Defender reports antivirus or real-time protection disabled, and Security Center does not report any other active antivirus" + (securityCenterAv.Count > 0 ? " (" + string.Join(", ", securityCenterAv.Select(p => p.Name)) + " is registered but not reporting as active)" : "") + " - the machine has no active protection at all.", Severity = FindingSeverity.Critical };
             }
             else
             {
@@ -149,8 +149,8 @@ namespace PCHealthLab.Diagnostics
             // 0x061100 gives "061100", whose middle pair "11" counts as active, while 0x060100
             // gives "01" and counts as inactive. The last pair must be "00" (definitions up to
             // date): 0x061110 is on but out of date and counts as inactive.
-            string reserved = (ps & 0x00FFFFFFu).ToString("X6").Substring(2, 2);
-            return (reserved == "10" || reserved == "11") && (ps & 0xFFu) == 0;
+            string onState = (ps & 0x00FFFFFFu).ToString("X6").Substring(2, 2);
+            return (onState == "10" || onState == "11") && (ps & 0xFFu) == 0;
         }
 
         /// <summary>Reports every firewall profile that is disabled; a disabled Public profile is critical.</summary>
@@ -187,11 +187,9 @@ namespace PCHealthLab.Diagnostics
             // As with UAC, null counts as not enabled. Remote Desktop is reported on only when
             // fDenyTSConnections reads back as exactly 0.
             if (deny != 0) { yield return new Finding { Id = "security.rdp", Title = "Remote Desktop is off", Severity = FindingSeverity.Ok }; yield break; }
-            // This flag is true when the Public profile is disabled, which is the inverse of what
-            // its name suggests. It repeats the firewall query instead of reusing
-            // FirewallFindings' result.
-            bool publicProfileOn = QueryAll(@"root\StandardCimv2", "SELECT Name, Enabled FROM MSFT_NetFirewallProfile").Any(o => Str(o, "Name") == "Public" && Bool(o, "Enabled") == false);
-            yield return new Finding { Id = "security.rdp", Title = "Remote Desktop is enabled" + (publicProfileOn ? " and the Public firewall profile is off" : ""), Detail = publicProfileOn ? "With Remote Desktop on and the Public firewall profile disabled, port 3389 is reachable from any network this machine joins - worth locking down before connecting to an untrusted network." : "Normal if this machine is meant to be reached remotely. Worth confirming it still needs to be, and that the account used has a strong password.", Severity = publicProfileOn ? FindingSeverity.Warning : FindingSeverity.Info };
+            // This repeats the firewall query instead of reusing FirewallFindings' result.
+            bool publicProfileOff = QueryAll(@"root\StandardCimv2", "SELECT Name, Enabled FROM MSFT_NetFirewallProfile").Any(o => Str(o, "Name") == "Public" && Bool(o, "Enabled") == false);
+            yield return new Finding { Id = "security.rdp", Title = "Remote Desktop is enabled" + (publicProfileOff ? " and the Public firewall profile is off" : ""), Detail = publicProfileOff ? "With Remote Desktop on and the Public firewall profile disabled, port 3389 is reachable from any network this machine joins - worth locking down before connecting to an untrusted network." : "Normal if this machine is meant to be reached remotely. Worth confirming it still needs to be, and that the account used has a strong password.", Severity = publicProfileOff ? FindingSeverity.Warning : FindingSeverity.Info };
         }
 
         /// <summary>The built-in Guest account is disabled by default; an enabled one is the notable state.</summary>
