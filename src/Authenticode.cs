@@ -97,8 +97,7 @@ namespace PCHealthLab.Diagnostics
                 Marshal.StructureToPtr(data, dataPtr, false);
 
                 // The same action GUID has to be passed to the VERIFY call and to the CLOSE call.
-                Guid actionIdCopy = actionId;
-                int result = WinVerifyTrust(IntPtr.Zero, ref actionIdCopy, dataPtr);
+                int result = WinVerifyTrust(IntPtr.Zero, ref actionId, dataPtr);
 
                 // Close the verification state to release resources.
                 data = Marshal.PtrToStructure<WINTRUST_DATA>(dataPtr);
@@ -107,7 +106,7 @@ namespace PCHealthLab.Diagnostics
                 // it. Then CLOSE runs, and its return value is ignored so the verify result is
                 // kept.
                 Marshal.StructureToPtr(data, dataPtr, true);
-                WinVerifyTrust(IntPtr.Zero, ref actionIdCopy, dataPtr);
+                WinVerifyTrust(IntPtr.Zero, ref actionId, dataPtr);
 
                 // Any nonzero value, such as an unsigned file or an untrusted chain, makes
                 // IsSigned return false.

@@ -156,7 +156,7 @@ namespace PCHealthLab.Diagnostics
                 s.Name.StartsWith( "Core #", StringComparison.OrdinalIgnoreCase ) ).ToList();
             // Hottest core is recorded independently of which sensor is picked as the CPU
             // temperature.
-            if ( cores.Count > 0 ) r.CpuHottestCoreC = ( double )cores.Max( s => s.Value.Value );
+            if ( cores.Count > 0 ) r.CpuHottestCoreC = cores.Max( s => s.Value.Value );
 
             // Without a named package-level sensor, the hottest core is used, then whatever
             // temperature is first.
@@ -173,12 +173,12 @@ namespace PCHealthLab.Diagnostics
             var cpuClocks = cpu.Sensors.Where( s =>
                 s.SensorType == SensorType.Clock && s.Value.HasValue && s.Value.Value > 0 &&
                 s.Name.IndexOf( "Bus", StringComparison.OrdinalIgnoreCase ) < 0 ).ToList();
-            if ( cpuClocks.Count > 0 ) r.CpuClockMhz = ( double )cpuClocks.Max( s => s.Value.Value );
+            if ( cpuClocks.Count > 0 ) r.CpuClockMhz = cpuClocks.Max( s => s.Value.Value );
 
             // Only the aggregate load sensor is used; per-core loads are ignored.
             var cpuLoad = cpu.Sensors.FirstOrDefault( s =>
                 s.SensorType == SensorType.Load && s.Name.Equals( "CPU Total", StringComparison.OrdinalIgnoreCase ) )?.Value;
-            if ( cpuLoad.HasValue ) r.CpuLoadPercent = ( double )cpuLoad.Value;
+            if ( cpuLoad.HasValue ) r.CpuLoadPercent = cpuLoad.Value;
         }
 
         // Hot spot is reported on its own and is the core temperature's last resort only: on hardware
